@@ -53,7 +53,7 @@ namespace Norvatec.Crypto
                         }
                         if (mode == VerificationMode.SignatureAndCert)
                         {
-                            if (si.CertState.State != CertificateValidity.OK || !si.CertState.IsIssuedByTrustedAuthority)
+                            if (si.CertState.State != CertValidationState.Ok || !si.CertState.IsIssuedByTrustedAuthority)
                                 throw new Exception("Selhalo ověření certifikátu");
                         }
                     }

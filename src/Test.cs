@@ -78,7 +78,7 @@ namespace Norvatec.Crypto
             foreach (var cert in list)
             {
                 CertValidatorResponse resp = CertValidator.Validate(cert, DateTime.Now, checkCrl);
-                if (resp.State == CertState.Valid && resp.IsIssuedByTrustedAuthority)
+                if (resp.State == CertValidationState.Ok && resp.IsIssuedByTrustedAuthority)
                 {
                     valid_certs.Add(cert);
                 }

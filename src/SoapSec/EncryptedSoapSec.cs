@@ -138,7 +138,7 @@ namespace Norvatec.Crypto.SoapSec
         EncryptedKey ek = new EncryptedKey();
         Byte[] encryptedKey = EncryptedXml.EncryptKey(
             tDESkey.Key,
-          encryptionCert.PublicKey.Key as RSACryptoServiceProvider, false);
+          encryptionCert.PublicKey.Key as RSA, false);
         ek.CipherData = new CipherData(encryptedKey);
         ek.EncryptionMethod = new EncryptionMethod(EncryptedXml.XmlEncRSA15Url);
         //SpecifyChilds 3.3

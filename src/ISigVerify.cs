@@ -1,0 +1,9 @@
+namespace Norvatec.Crypto
+{
+    public interface ISigVerify
+    {
+        bool CanHandle(string filename);
+
+        VerifySignatureResponse Verify(byte[] data);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Norvatec.Crypto.SoapSec
+{
+    public enum SignatureState
+    {
+        None,
+        Valid,
+        Invalid
+    }
+}
