@@ -116,7 +116,11 @@ namespace iTextSharp.text.pdf
                 start = Math.Clamp(start, 0, data.Length);
                 signed.Write(data, start, Math.Clamp(length, 0, data.Length - start));
             }
-            return new PdfPKCS7(contents.GetBytes(), sig.GetDirect("SubFilter") as PdfName, signed.ToArray());
+            PdfPKCS7 pkcs7 = new PdfPKCS7(contents.GetBytes(), sig.GetDirect("SubFilter") as PdfName, signed.ToArray());
+            PdfString date = sig.GetDirect("M") as PdfString;
+            if (date != null && !pkcs7.IsTsp)
+                pkcs7.SignDate = PdfDate.Decode(date.ToUnicodeString());
+            return pkcs7;
         }
     }
 }

@@ -60,7 +60,7 @@ namespace iTextSharp.text.pdf
 
         public X509Certificate SigningCertificate { get; private set; }
 
-        public DateTime SignDate { get; private set; }
+        public DateTime SignDate { get; internal set; }
 
         public TimeStampToken TimeStampToken { get; private set; }
 
