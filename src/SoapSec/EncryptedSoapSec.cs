@@ -288,7 +288,7 @@ namespace Norvatec.Crypto.SoapSec
           }
           signedBody = true;
         }
-        else if (referencedElement.NamespaceURI == nsmgr.LookupNamespace("wsa"))
+        else if (referencedElement.NamespaceURI == nsmgr.LookupNamespace("wsa200408"))
         {
           if (referencedElement.ParentNode != soapHeader)
           {
@@ -325,7 +325,7 @@ namespace Norvatec.Crypto.SoapSec
                 throw new ApplicationException("Duplicate wsa:" + referencedElement.LocalName + "!");
               }
               IncludeOptions |= SignatureIncludeOptions.From;
-              To = referencedElement.InnerText;
+              From = referencedElement.InnerText;
               break;
             case "ReplyTo":
               if ((IncludeOptions & SignatureIncludeOptions.ReplyTo) == SignatureIncludeOptions.ReplyTo)
@@ -333,7 +333,7 @@ namespace Norvatec.Crypto.SoapSec
                 throw new ApplicationException("Duplicate wsa:" + referencedElement.LocalName + "!");
               }
               IncludeOptions |= SignatureIncludeOptions.ReplyTo;
-              To = referencedElement.InnerText;
+              ReplyTo = referencedElement.InnerText;
               break;
             case "RelatesTo":
             case "FaultTo":

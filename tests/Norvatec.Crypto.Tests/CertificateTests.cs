@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -18,6 +19,10 @@ namespace Norvatec.Crypto.Tests
             Assert.Equal(TestKeys.Signer.Thumbprint, CertStoreHelper.GetCertFromUserStore(serial.ToLowerInvariant()).Thumbprint);
             Assert.Null(CertStoreHelper.GetCertFromUserStore("0123456789ABCDEF"));
             Assert.Throws<ArgumentNullException>(() => CertStoreHelper.GetCertFromUserStore(null));
+
+            // the test certificates are valid now but issued by no trusted authority
+            Assert.DoesNotContain(CertStoreHelper.GetFullyQualifiedCertsFromUserStore(false).Cast<X509Certificate2>(), c => c.Thumbprint == TestKeys.Signer.Thumbprint);
+            Assert.NotEmpty(CertStoreHelper.GetRootCACertsFromMachineStore());
         }
 
         [Fact]

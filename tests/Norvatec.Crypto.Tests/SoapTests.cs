@@ -44,7 +44,7 @@ namespace Norvatec.Crypto.Tests
         public void EncryptedSoapSecSignsEncryptsAndDecrypts()
         {
             XmlDocument doc = Load(Soap12);
-            EncryptedSoapSec sec = new EncryptedSoapSec { Action = "urn:akce", IncludeOptions = SignatureIncludeOptions.Action };
+            EncryptedSoapSec sec = new EncryptedSoapSec { Action = "urn:akce", To = "urn:adresat", From = "urn:odesilatel", IncludeOptions = SignatureIncludeOptions.Addressing };
             sec.PerformSoapSecurity(doc, TestKeys.Signer, TestKeys.Signer);
             XmlNode body = doc.GetElementsByTagName("Body", "http://www.w3.org/2003/05/soap-envelope")[0];
             Assert.Equal("EncryptedData", body.FirstChild.LocalName);
@@ -54,8 +54,12 @@ namespace Norvatec.Crypto.Tests
             sec.DecryptSoapData(received);
             Assert.Equal("Ahoj", received.GetElementsByTagName("Zprava", "urn:test")[0].InnerText);
             X509Certificate2 cert;
-            Assert.Equal(SignatureState.Valid, new EncryptedSoapSec().VerifySignature(received, out cert));
+            EncryptedSoapSec verifier = new EncryptedSoapSec();
+            Assert.Equal(SignatureState.Valid, verifier.VerifySignature(received, out cert));
             Assert.Equal(TestKeys.Signer.Thumbprint, cert.Thumbprint);
+            Assert.Equal("urn:akce", verifier.Action);
+            Assert.Equal("urn:adresat", verifier.To);
+            Assert.Equal("urn:odesilatel", verifier.From);
 
             Assert.Throws<ArgumentException>(() => new EncryptedSoapSec().PerformSoapSecurity(Load(Soap11), TestKeys.Signer, TestKeys.Signer));
         }
