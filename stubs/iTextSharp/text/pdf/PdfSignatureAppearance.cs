@@ -104,14 +104,11 @@ namespace iTextSharp.text.pdf
                 for (int n = 1; name == null || _Reader.AcroFields.Fields.ContainsKey(name); n++)
                     name = "Signature" + n;
                 Rectangle rect = _Rect ?? new Rectangle(0, 0, 0, 0);
-                PdfArray box = new PdfArray();
-                foreach (float v in new float[] { rect.Left, rect.Bottom, rect.Right, rect.Top })
-                    box.Add(new PdfNumber(v));
                 field.Put("FT", new PdfName("Sig"));
                 field.Put(PdfName.TYPE, new PdfName("Annot"));
                 field.Put("Subtype", new PdfName("Widget"));
                 field.Put("T", new PdfString(name));
-                field.Put("Rect", box);
+                field.Put("Rect", Numbers(rect.Left, rect.Bottom, rect.Right, rect.Top));
                 field.Put("F", new PdfNumber(132));
                 PdfIndirectReference pageRef = _Reader.PageRefs[_Page - 1];
                 field.Put("P", pageRef);
@@ -123,10 +120,7 @@ namespace iTextSharp.text.pdf
                 PdfStream appearance = new PdfStream(new byte[0]);
                 appearance.Put(PdfName.TYPE, new PdfName("XObject"));
                 appearance.Put("Subtype", new PdfName("Form"));
-                PdfArray bbox = new PdfArray();
-                foreach (float v in new float[] { 0, 0, rect.Right - rect.Left, rect.Top - rect.Bottom })
-                    bbox.Add(new PdfNumber(v));
-                appearance.Put("BBox", bbox);
+                appearance.Put("BBox", Numbers(0, 0, rect.Right - rect.Left, rect.Top - rect.Bottom));
                 PdfIndirectReference apRef = new PdfIndirectReference(_Reader, next++);
                 objects[apRef.Number] = appearance;
                 PdfDictionary ap = new PdfDictionary();
@@ -195,6 +189,14 @@ namespace iTextSharp.text.pdf
             _Bytes = os.ToArray();
             string range = "0 " + _ContentsStart + " " + _ContentsEnd + " " + (_Bytes.Length - _ContentsEnd);
             System.Text.Encoding.ASCII.GetBytes(range).CopyTo(_Bytes, byteRangePos + 1);
+        }
+
+        private static PdfArray Numbers(params float[] values)
+        {
+            PdfArray array = new PdfArray();
+            foreach (float v in values)
+                array.Add(new PdfNumber(v));
+            return array;
         }
 
         /// <summary>Adds item to the array under key of owner (which the caller rewrites); an indirect array is rewritten too.</summary>
