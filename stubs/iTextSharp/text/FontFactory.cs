@@ -11,7 +11,7 @@ namespace iTextSharp.text
 
         public static Font GetFont(string fontname, string encoding, bool embedded)
         {
-            return new Font(fontname);
+            return new Font();
         }
     }
 }

@@ -57,6 +57,13 @@ namespace iTextSharp.text.pdf
         internal override void ToPdf(Stream os)
         {
             Write(os, "<<");
+            WriteEntries(os);
+            Write(os, ">>");
+        }
+
+        /// <summary>The entries without the brackets.</summary>
+        internal void WriteEntries(Stream os)
+        {
             foreach (KeyValuePair<PdfName, PdfObject> entry in _Map)
             {
                 entry.Key.ToPdf(os);
@@ -64,7 +71,6 @@ namespace iTextSharp.text.pdf
                 entry.Value.ToPdf(os);
                 Write(os, "\n");
             }
-            Write(os, ">>");
         }
     }
 }

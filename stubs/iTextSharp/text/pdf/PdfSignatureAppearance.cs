@@ -112,8 +112,9 @@ namespace iTextSharp.text.pdf
                 field.Put("F", new PdfNumber(132));
                 PdfIndirectReference pageRef = _Reader.PageRefs[_Page - 1];
                 field.Put("P", pageRef);
-                objects[pageRef.Number] = _Reader.GetPage(_Page);
-                AppendToArray(objects, _Reader.GetPage(_Page), "Annots", fieldRef);
+                PdfDictionary page = _Reader.GetPage(_Page);
+                objects[pageRef.Number] = page;
+                AppendToArray(objects, page, "Annots", fieldRef);
                 AppendToArray(objects, acroForm, "Fields", fieldRef);
 
                 // blank appearance: no text is rendered
@@ -139,13 +140,7 @@ namespace iTextSharp.text.pdf
 
             offsets[sigRef.Number] = os.Position;
             PdfObject.Write(os, sigRef.Number + " 0 obj\n<<");
-            foreach (KeyValuePair<PdfName, PdfObject> entry in CryptoDictionary.Entries)
-            {
-                entry.Key.ToPdf(os);
-                PdfObject.Write(os, " ");
-                entry.Value.ToPdf(os);
-                PdfObject.Write(os, "\n");
-            }
+            CryptoDictionary.WriteEntries(os);
             PdfObject.Write(os, "/ByteRange ");
             long byteRangePos = os.Position;
             PdfObject.Write(os, "[" + new string(' ', 48) + "]\n/Contents ");
