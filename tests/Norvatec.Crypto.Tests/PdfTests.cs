@@ -50,6 +50,18 @@ namespace Norvatec.Crypto.Tests
         }
 
         [Fact]
+        public void SignsTwiceAFileWithObjectAndCrossReferenceStreams()
+        {
+            byte[] once = Sign(TestPdf.BuildWithStreams(), TestKeys.Signer, SigHashAlgorithm.SHA256, PdfSignatureSubFilter.ADBE_PKCS7_DETACHED);
+            byte[] twice = Sign(once, TestKeys.SecondSigner, SigHashAlgorithm.SHA256, PdfSignatureSubFilter.ETSI_CADES_DETACHED);
+
+            VerifySignatureResponse res = new PdfVerify().Verify(twice);
+            Assert.True(res.IsValidFormat);
+            Assert.Equal(new[] { TestKeys.SecondSigner.SerialNumber, TestKeys.Signer.SerialNumber }, res.SignatureInfos.ConvertAll(si => si.CertNumber));
+            Assert.All(res.SignatureInfos, si => Assert.True(si.SignatureOK));
+        }
+
+        [Fact]
         public void SignsIntoBlankFieldAndXfaFieldWithCallbacks()
         {
             byte[] blank = TestPdf.Build("/AcroForm << /Fields [4 0 R] >>", "/Annots [4 0 R]", "",
@@ -93,6 +105,7 @@ namespace Norvatec.Crypto.Tests
             Assert.True(PdfSigner.IsPDFA(TestPdf.Build("/OutputIntents [<< /Type /OutputIntent /S /GTS_PDFA1 >>]")));
             Assert.False(PdfSigner.IsPDFA(TestPdf.Build("/OutputIntents [<< /Type /OutputIntent /S /GTS_PDFX >>]")));
             Assert.False(PdfSigner.IsPDFA(TestPdf.Build()));
+            Assert.True(PdfSigner.IsPDFA(TestPdf.BuildWithStreams("/OutputIntents [<< /Type /OutputIntent /S /GTS_PDFA1 >>]")));
             Assert.False(PdfSigner.IsPDFA(Encoding.ASCII.GetBytes("no PDF")));
         }
 

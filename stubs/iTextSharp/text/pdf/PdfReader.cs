@@ -1,7 +1,8 @@
 // Stand-in for the customised iTextSharp 4.1 PDF library (no registry serves it): own code written
 // from the callers in src/PdfSigner.cs and src/PdfVerify.cs, only the members they call.
-// It reads classic cross-reference tables and their incremental updates; it refuses files with
-// cross-reference streams and encrypted files (BadPasswordException).
+// It reads classic cross-reference tables, cross-reference streams and object streams (PDF 1.5;
+// hybrid files with /XRefStm) and their incremental updates; it refuses encrypted files
+// (BadPasswordException).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,7 +12,9 @@ namespace iTextSharp.text.pdf
 {
     public class PdfReader
     {
-        private readonly Dictionary<int, int> _Xref = new Dictionary<int, int>();
+        /// <summary>Object number -> { type, field 2, field 3 } as in a cross-reference stream: 0 free, 1 offset, 2 object stream and index.</summary>
+        private readonly Dictionary<int, int[]> _Xref = new Dictionary<int, int[]>();
+        private readonly Dictionary<int, byte[]> _ObjectStreams = new Dictionary<int, byte[]>();
         private readonly Dictionary<int, PdfObject> _Objects = new Dictionary<int, PdfObject>();
         private List<PdfIndirectReference> _PageRefs;
         private AcroFields _AcroFields;
@@ -55,16 +58,27 @@ namespace iTextSharp.text.pdf
             return ms.ToArray();
         }
 
+        /// <summary>Reads a classic table or a cross-reference stream; the older entries of an object give way to the newer.</summary>
         private PdfDictionary ReadXrefSection(int offset)
         {
             PdfParser parser = new PdfParser(this, Data, offset);
             if (parser.ReadToken() != "xref")
-                throw new IOException("No cross-reference table at " + offset + ": cross-reference streams are not supported by this reader");
+                return ReadXrefStream(offset);
+            List<int> free = new List<int>();
             while (true)
             {
                 int mark = parser.Position;
                 if (parser.ReadToken() == "trailer")
-                    return (PdfDictionary)parser.ReadObject();
+                {
+                    PdfDictionary trailer = (PdfDictionary)parser.ReadObject();
+                    // a hybrid file: its stream holds the objects that the table leaves out or lists as free
+                    PdfNumber xrefStm = trailer.Get("XRefStm") as PdfNumber;
+                    if (xrefStm != null)
+                        ReadXrefStream(xrefStm.IntValue);
+                    foreach (int number in free)
+                        AddEntry(number, new int[] { 0, 0, 0 });
+                    return trailer;
+                }
                 parser.Position = mark;
                 int start = parser.ReadInt();
                 int count = parser.ReadInt();
@@ -72,16 +86,56 @@ namespace iTextSharp.text.pdf
                 {
                     int objOffset = parser.ReadInt();
                     parser.ReadInt();
-                    bool inUse = parser.ReadToken() == "n";
-                    if (!_Xref.ContainsKey(start + i))
-                        _Xref[start + i] = inUse ? objOffset : -1;
+                    if (parser.ReadToken() == "n")
+                        AddEntry(start + i, new int[] { 1, objOffset, 0 });
+                    else
+                        free.Add(start + i);
                 }
             }
         }
 
+        /// <summary>Reads the entries of a cross-reference stream (/W, /Index); its dictionary is the trailer of its section.</summary>
+        private PdfDictionary ReadXrefStream(int offset)
+        {
+            PdfStream stream = new PdfParser(this, Data, offset).ReadIndirectObject() as PdfStream;
+            if (stream == null || !new PdfName("XRef").Equals(stream.Get("Type")))
+                throw new IOException("No cross-reference table or stream at " + offset);
+            byte[] bytes = stream.GetDecodedBytes();
+            PdfArray w = (PdfArray)stream.GetDirect("W");
+            PdfArray index = stream.GetDirect("Index") as PdfArray;
+            if (index == null)
+            {
+                index = new PdfArray();
+                index.Add(new PdfNumber(0));
+                index.Add(stream.GetDirect("Size"));
+            }
+            int pos = 0;
+            for (int i = 0; i + 1 < index.Size; i += 2)
+            {
+                int start = ((PdfNumber)index[i]).IntValue;
+                int count = ((PdfNumber)index[i + 1]).IntValue;
+                for (int number = start; number < start + count; number++)
+                {
+                    // the type is 1 when its field has no bytes
+                    int[] entry = { ((PdfNumber)w[0]).IntValue == 0 ? 1 : 0, 0, 0 };
+                    for (int field = 0; field < 3; field++)
+                        for (int b = 0; b < ((PdfNumber)w[field]).IntValue; b++)
+                            entry[field] = (entry[field] << 8) | bytes[pos++];
+                    AddEntry(number, entry);
+                }
+            }
+            return stream;
+        }
+
+        private void AddEntry(int number, int[] entry)
+        {
+            if (!_Xref.ContainsKey(number))
+                _Xref[number] = entry;
+        }
+
         internal byte[] Data { get; private set; }
 
-        /// <summary>Offset of the newest cross-reference table.</summary>
+        /// <summary>Offset of the newest cross-reference table or stream.</summary>
         internal int LastXref { get; private set; }
 
         internal PdfDictionary Trailer { get; private set; }
@@ -108,13 +162,36 @@ namespace iTextSharp.text.pdf
             PdfObject obj;
             if (_Objects.TryGetValue(number, out obj))
                 return obj;
-            int offset;
-            if (!_Xref.TryGetValue(number, out offset) || offset < 0)
+            int[] entry;
+            if (!_Xref.TryGetValue(number, out entry) || entry[0] == 0 || entry[0] > 2)
                 return null;
             _Objects[number] = null; // a reference loop reads as null
-            obj = new PdfParser(this, Data, offset).ReadIndirectObject();
+            obj = entry[0] == 1 ? new PdfParser(this, Data, entry[1]).ReadIndirectObject() : ReadFromObjectStream(entry[1], entry[2]);
             _Objects[number] = obj;
             return obj;
+        }
+
+        /// <summary>The object at index of the object stream: its header holds /N pairs of number and offset from /First.</summary>
+        private PdfObject ReadFromObjectStream(int streamNumber, int index)
+        {
+            PdfStream stream = GetObject(streamNumber) as PdfStream;
+            if (stream == null)
+                return null;
+            byte[] bytes;
+            if (!_ObjectStreams.TryGetValue(streamNumber, out bytes))
+            {
+                bytes = stream.GetDecodedBytes();
+                _ObjectStreams[streamNumber] = bytes;
+            }
+            PdfParser parser = new PdfParser(this, bytes, 0);
+            for (int i = 0; i < index; i++)
+            {
+                parser.ReadInt();
+                parser.ReadInt();
+            }
+            parser.ReadInt();
+            parser.Position = ((PdfNumber)stream.GetDirect("First")).IntValue + parser.ReadInt();
+            return parser.ReadObject();
         }
 
         public static PdfObject GetPdfObjectRelease(PdfObject obj)
@@ -186,6 +263,7 @@ namespace iTextSharp.text.pdf
         public void Close()
         {
             _Objects.Clear();
+            _ObjectStreams.Clear();
         }
     }
 }
