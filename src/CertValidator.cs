@@ -326,7 +326,7 @@ namespace Norvatec.Crypto
             }
 
 			response.IsIssuedByTrustedAuthority = !CertChainIsBroken(chain) && chain.CertIsIssuedByTrustedAuthority();
-            response.IsTrustedTimestampAuthority = chain.CertIsTrustedTimestampAuthority();
+            response.IsTrustedTimestampAuthority = !CertChainIsBroken(chain) && chain.CertIsTrustedTimestampAuthority();
 
             return response;
 		}

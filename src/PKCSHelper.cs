@@ -45,6 +45,10 @@ namespace Norvatec.Crypto
                 if (mode != VerificationMode.None)
                 {
                     VerifySignatureResponse res = VerifySignedData(cms, mode == VerificationMode.SignatureAndCert);
+                    if (res.SignatureInfos.Count == 0)
+                    {
+                        throw new Exception("Selhalo ověření podpisu");
+                    }
                     foreach (SignatureInfo si in res.SignatureInfos)
                     {
                         if (!si.SignatureOK)
@@ -99,7 +103,7 @@ namespace Norvatec.Crypto
                     CertNumber = VerifyHelper.ToHexString(certificate.SerialNumber.ToByteArray())
                 };
 
-                Org.BouncyCastle.Asn1.Cms.Attribute att = signer.SignedAttributes[PkcsObjectIdentifiers.Pkcs9AtSigningTime];
+                Org.BouncyCastle.Asn1.Cms.Attribute att = signer.SignedAttributes == null ? null : signer.SignedAttributes[PkcsObjectIdentifiers.Pkcs9AtSigningTime];
                 if (att != null && att.AttrValues.Count == 1 && att.AttrValues[0] is DerUtcTime)
                 {
                     DerUtcTime time = (DerUtcTime)att.AttrValues[0];
@@ -139,7 +143,7 @@ namespace Norvatec.Crypto
                         first = false;
                         si.QTSAuthority = certificate2.SubjectDN.ToString();
                         si.QTSIssuer = certificate2.IssuerDN.ToString();
-                        Org.BouncyCastle.Asn1.Cms.Attribute att2 = counter.SignedAttributes[PkcsObjectIdentifiers.Pkcs9AtSigningTime];
+                        Org.BouncyCastle.Asn1.Cms.Attribute att2 = counter.SignedAttributes == null ? null : counter.SignedAttributes[PkcsObjectIdentifiers.Pkcs9AtSigningTime];
                         if (att2 != null && att2.AttrValues.Count == 1 && att2.AttrValues[0] is DerUtcTime)
                         {
                             DerUtcTime time = (DerUtcTime)att2.AttrValues[0];
@@ -156,7 +160,7 @@ namespace Norvatec.Crypto
                 if (verifyCert)
                 {
                     X509Certificate2 signercert = new X509Certificate2(certificate.GetEncoded());
-                    si.CertState = CertValidator.Validate(signercert, si.QTSTime.HasValue ? si.QTSTime.Value : (si.SignTime.HasValue ? si.SignTime.Value : DateTime.Now), true);
+                    si.CertState = CertValidator.Validate(signercert, si.QTSTime.HasValue && si.QTSState == QTimestampState.OK && si.QTSCertState.State == CertValidationState.Ok ? si.QTSTime.Value : (si.SignTime.HasValue ? si.SignTime.Value : DateTime.Now), true);
                 }
                 res.SignatureInfos.Add(si);
             }
@@ -284,7 +288,7 @@ namespace Norvatec.Crypto
                 }
                 if (verifyCert)
                 {
-                    si.CertState = CertValidator.Validate(signer.Certificate, si.QTSTime.HasValue ? si.QTSTime.Value : (si.SignTime.HasValue ? si.SignTime.Value : DateTime.Now), true);
+                    si.CertState = CertValidator.Validate(signer.Certificate, si.QTSTime.HasValue && si.QTSState == QTimestampState.OK && si.QTSCertState.State == CertValidationState.Ok ? si.QTSTime.Value : (si.SignTime.HasValue ? si.SignTime.Value : DateTime.Now), true);
                 }
                 res.SignatureInfos.Add(si);
             }

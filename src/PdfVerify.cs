@@ -92,21 +92,25 @@ namespace Norvatec.Crypto
                 {
                     si.QTSTime = new DateTime(pkcs7.TimeStampDate.Ticks, DateTimeKind.Utc);
                     si.QTSState = pkcs7.VerifyTimestampImprint() ? QTimestampState.OK : QTimestampState.Fail;
-                    if (!si.IsTimestampOnly)
-                    {
-                        si.CertState = CertValidator.Validate(cert, si.QTSTime.Value, true);
-                    }
                     IX509Store certStore = pkcs7.TimeStampToken.GetCertificates("Collection");
                     ArrayList certList = new ArrayList(certStore.GetMatches(pkcs7.TimeStampToken.SignerID));
-                    X509Certificate qtsCert = (X509Certificate)certList[0];
-                    X509Certificate2 qtscertnew = new X509Certificate2(qtsCert.GetEncoded());
-                    si.QTSCertState = CertValidator.Validate(qtscertnew, si.QTSTime.Value, true);
+                    X509Certificate qtsCert = certList.Count > 0 ? (X509Certificate)certList[0] : null;
+                    if (qtsCert != null)
+                    {
+                        X509Certificate2 qtscertnew = new X509Certificate2(qtsCert.GetEncoded());
+                        si.QTSCertState = CertValidator.Validate(qtscertnew, si.QTSTime.Value, true);
+                    }
+                    if (!si.IsTimestampOnly)
+                    {
+                        bool qtsTrusted = si.QTSState == QTimestampState.OK && si.QTSCertState != null && si.QTSCertState.State == CertValidationState.Ok;
+                        si.CertState = CertValidator.Validate(cert, qtsTrusted ? si.QTSTime.Value : si.SignTime.Value, true);
+                    }
                     si.QTSIssuer = pkcs7.TimeStampToken.SignerID.Issuer.ToString();
                     if (pkcs7.TimeStampToken.TimeStampInfo.Tsa != null)
                     {
                         si.QTSAuthority = pkcs7.TimeStampToken.TimeStampInfo.Tsa.Name.ToString();
                     }
-                    else if (qtsCert.SubjectDN != null)
+                    else if (qtsCert != null && qtsCert.SubjectDN != null)
                     {
                         si.QTSAuthority = qtsCert.SubjectDN.ToString();
                     }

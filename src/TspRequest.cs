@@ -171,12 +171,12 @@ namespace Norvatec.Crypto {
                 throw new Exception("Chyba při načítání časového razítka", ex);
             }
 
-            TestTSResponseStatus(TResp, messageDigest, hashOid);
+            TestTSResponseStatus(TResp, messageDigest, hashOid, nonce);
             tspResp = TResp.TimeStampToken.GetEncoded();
             return tspResp;
         }
 
-        private void TestTSResponseStatus(TimeStampResponse TResp, byte[] messageDigest, string hashOid) {
+        private void TestTSResponseStatus(TimeStampResponse TResp, byte[] messageDigest, string hashOid, Org.BouncyCastle.Math.BigInteger nonce) {
             if (TResp == null) {
                 throw new ArgumentNullException("TResp");
             }
@@ -214,6 +214,9 @@ namespace Norvatec.Crypto {
             if (!Arrays.AreEqual(messageDigest, TResp.TimeStampToken.TimeStampInfo.GetMessageImprintDigest())) {
                 throw new Exception("Chyba časového razítka: Nesouhlasí hash");
             }
+            if (!nonce.Equals(TResp.TimeStampToken.TimeStampInfo.Nonce)) {
+                throw new Exception("Chyba časového razítka: Nesouhlasí nonce");
+            }
 
             IX509Store x509Certs = TResp.TimeStampToken.GetCertificates("Collection");
             ArrayList certList = new ArrayList(x509Certs.GetMatches(TResp.TimeStampToken.SignerID));
@@ -222,6 +225,7 @@ namespace Norvatec.Crypto {
 
             try {
                 TspUtil.ValidateCertificate(signerCert);
+                TResp.TimeStampToken.Validate(signerCert);
             } catch (Exception ex) {
                 throw new Exception("Chyba časového razítka: " + ex.Message, ex);
             }
@@ -341,7 +345,7 @@ namespace Norvatec.Crypto {
             info.GenTime = stoken.TimeStampInfo.GenTime;
             info.GenTime = new DateTime(info.GenTime.Ticks, DateTimeKind.Utc);
             info.SignerIdIssuer = SubjInfo.FromAsn1Object(stoken.SignerID.Issuer.ToAsn1Object());
-            info.TsaInfo = SubjInfo.FromAsn1Object(stoken.TimeStampInfo.Tsa.Name.ToAsn1Object());
+            info.TsaInfo = stoken.TimeStampInfo.Tsa == null ? null : SubjInfo.FromAsn1Object(stoken.TimeStampInfo.Tsa.Name.ToAsn1Object());
             info.Hash = stoken.TimeStampInfo.TstInfo.MessageImprint.GetHashedMessage();
             return info;
         }

@@ -353,6 +353,11 @@ namespace Norvatec.Crypto.SoapSec
             {
               throw new ApplicationException("Duplicate wsu:" + referencedElement.LocalName + "!");
             }
+            XmlNode expires = referencedElement.SelectSingleNode("wsu:Expires", nsmgr);
+            if (expires != null && XmlConvert.ToDateTime(expires.InnerText, XmlDateTimeSerializationMode.Utc) < DateTime.UtcNow)
+            {
+              throw new ApplicationException("Expired wsu:" + referencedElement.LocalName + "!");
+            }
             IncludeOptions |= SignatureIncludeOptions.Timestamp;
           }
         }

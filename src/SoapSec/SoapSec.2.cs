@@ -268,6 +268,9 @@ namespace Norvatec.Crypto.SoapSec
                             throw new ApplicationException("Wrong parent of wsu:" + refElement.LocalName + "!");
                         if ((IncludeOptions & SignatureIncludeOptions.Timestamp) == SignatureIncludeOptions.Timestamp)
                             throw new ApplicationException("Duplicate wsu:" + refElement.LocalName + "!");
+                        XmlNode expires = refElement.SelectSingleNode("wsu:Expires", nsmgr);
+                        if (expires != null && XmlConvert.ToDateTime(expires.InnerText, XmlDateTimeSerializationMode.Utc) < DateTime.UtcNow)
+                            throw new ApplicationException("Expired wsu:" + refElement.LocalName + "!");
                         IncludeOptions |= SignatureIncludeOptions.Timestamp;
                     }
                 }

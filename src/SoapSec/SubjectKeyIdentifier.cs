@@ -25,27 +25,33 @@ namespace Norvatec.Crypto.SoapSec
 
     private byte[] _keyIdentifier;
     private IntPtr _handle;
+    // an own copy of the certificate keeps _handle valid while this object lives
+    private X509Certificate _cert;
 
     public SubjectKeyIdentifier(X509Certificate cert)
     {
-      _handle = cert.Handle;
+      _cert = new X509Certificate(cert);
+      _handle = _cert.Handle;
 
     }
 
     public SubjectKeyIdentifier(X509Certificate2 cert)
     {
-      _handle = cert.Handle;
+      _cert = new X509Certificate(cert);
+      _handle = _cert.Handle;
     }
 
     public SubjectKeyIdentifier(X509Certificate cert, bool useRFC3280)
     {
-      _handle = cert.Handle;
+      _cert = new X509Certificate(cert);
+      _handle = _cert.Handle;
       UseRfc3280 = useRFC3280;
     }
 
     public SubjectKeyIdentifier(X509Certificate2 cert, bool useRFC3280)
     {
-      _handle = cert.Handle;
+      _cert = new X509Certificate(cert);
+      _handle = _cert.Handle;
       UseRfc3280 = useRFC3280;
     }
 

@@ -1,9 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using Org.BouncyCastle.Cms;
 using Xunit;
 
 namespace Norvatec.Crypto.Tests
@@ -92,6 +94,75 @@ namespace Norvatec.Crypto.Tests
             byte[] changed = (byte[])content.Clone();
             changed[0] ^= 1;
             Assert.False(PKCSHelper.VerifyDetachedSignature(changed, Sign(content, true)).SignatureInfos[0].SignatureOK);
+
+            // a signature without signed attributes
+            SignedCms plain = new SignedCms(new ContentInfo(content));
+            plain.ComputeSignature(new CmsSigner(TestKeys.Signer));
+            SignatureInfo plainInfo = Assert.Single(PKCSHelper.VerifySignedData(plain.Encode()).SignatureInfos);
+            Assert.True(plainInfo.SignatureOK);
+            Assert.Null(plainInfo.SignTime);
+        }
+
+        private static X509Certificate2 Issue(X509Certificate2 ca, string subject, DateTime notBefore)
+        {
+            RSA key = RSA.Create(2048);
+            CertificateRequest request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            return request.Create(ca, notBefore, ca.NotAfter, Guid.NewGuid().ToByteArray()).CopyWithPrivateKey(key);
+        }
+
+        private static byte[] CounterSigned(ContentInfo content, X509Certificate2 signer, X509Certificate2 counterSigner, DateTime counterTime)
+        {
+            SignedCms cms = new SignedCms(content);
+            CmsSigner cmsSigner = new CmsSigner(signer) { DigestAlgorithm = new Oid("1.3.14.3.2.26") };
+            cmsSigner.SignedAttributes.Add(new Pkcs9SigningTime());
+            cms.ComputeSignature(cmsSigner);
+            CmsSigner counter = new CmsSigner(counterSigner);
+            counter.SignedAttributes.Add(new Pkcs9SigningTime(counterTime));
+            cms.SignerInfos[0].ComputeCounterSignature(counter);
+            return cms.Encode();
+        }
+
+        [Fact]
+        public void PkcsHelperValidatesSignerAtCounterSignatureTimeOnlyWhenCounterSignerIsValid()
+        {
+            DateTime past = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            CertificateRequest caRequest = new CertificateRequest("CN=Counter Test CA " + Guid.NewGuid(), RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            X509Certificate2 ca = caRequest.CreateSelfSigned(past.AddYears(-1), DateTime.Now.AddDays(1));
+            X509Certificate2 signer = Issue(ca, "CN=Signer", DateTime.Now.AddHours(-1));
+            X509Certificate2 counterSigner = Issue(ca, "CN=Counter Signer", past.AddYears(-1));
+            X509Certificate2 untrusted = new CertificateRequest("CN=Untrusted Counter Signer", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                .CreateSelfSigned(past.AddYears(-1), DateTime.Now.AddDays(1));
+            byte[] content = Encoding.UTF8.GetBytes("obsah");
+            // an Authenticode indirect data content: a DigestInfo with the SHA1 hash of the data
+            byte[] digestInfo = Convert.FromHexString("301F300906052B0E03021A05000414").Concat(SHA1.HashData(content)).ToArray();
+            using (X509Store root = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                root.Open(OpenFlags.ReadWrite);
+                root.Add(ca);
+                try
+                {
+                    SignatureInfo trusted = PKCSHelper.VerifySignedData(CounterSigned(new ContentInfo(content), signer, counterSigner, past)).SignatureInfos[0];
+                    Assert.Equal(QTimestampState.OK, trusted.QTSState);
+                    Assert.Equal(CertValidationState.Ok, trusted.QTSCertState.State);
+                    Assert.Equal(CertValidationState.NotTimeValid, trusted.CertState.State);
+
+                    SignatureInfo notTrusted = PKCSHelper.VerifySignedData(CounterSigned(new ContentInfo(content), signer, untrusted, past)).SignatureInfos[0];
+                    Assert.Equal(QTimestampState.OK, notTrusted.QTSState);
+                    Assert.Equal(CertValidationState.UntrustedRoot, notTrusted.QTSCertState.State);
+                    Assert.Equal(CertValidationState.Ok, notTrusted.CertState.State);
+
+                    byte[] indirect = CounterSigned(new ContentInfo(new Oid("1.3.6.1.4.1.311.2.1.4"), digestInfo), signer, untrusted, past);
+                    SignatureInfo authenticode = PKCSHelper.VerifyIndirectSignature(content, indirect).SignatureInfos[0];
+                    Assert.True(authenticode.SignatureOK);
+                    Assert.Equal(CertValidationState.UntrustedRoot, authenticode.QTSCertState.State);
+                    Assert.Equal(CertValidationState.Ok, authenticode.CertState.State);
+                }
+                finally
+                {
+                    root.Remove(ca);
+                }
+            }
         }
 
         [Fact]
@@ -110,6 +181,10 @@ namespace Norvatec.Crypto.Tests
             tampered[at] ^= 1;
             Exception bad = Assert.Throws<Exception>(() => PKCSHelper.UnpackSignedData(tampered, PKCSHelper.VerificationMode.SignatureOnly));
             Assert.Contains("Selhalo ověření podpisu", bad.Message);
+
+            byte[] noSigner = new CmsSignedDataGenerator().Generate(new CmsProcessableByteArray(content), true).GetEncoded();
+            Assert.Equal(content, PKCSHelper.UnpackSignedData(noSigner, PKCSHelper.VerificationMode.None));
+            Assert.Contains("Selhalo ověření podpisu", Assert.Throws<Exception>(() => PKCSHelper.UnpackSignedData(noSigner, PKCSHelper.VerificationMode.SignatureOnly)).Message);
         }
 
         [Fact]

@@ -23,7 +23,7 @@ namespace Norvatec.Crypto.Tests
         public void VokoSoapSecSignsAndVerifies()
         {
             XmlDocument doc = Load(Soap11);
-            VokoSoapSec sec = new VokoSoapSec { Action = "urn:akce", To = "urn:adresat", IncludeOptions = SignatureIncludeOptions.Action | SignatureIncludeOptions.To | SignatureIncludeOptions.Timestamp };
+            VokoSoapSec sec = new VokoSoapSec { Action = "urn:akce", To = "urn:adresat", TtlInSeconds = 300, IncludeOptions = SignatureIncludeOptions.Action | SignatureIncludeOptions.To | SignatureIncludeOptions.Timestamp };
             sec.PerformSoapSecurity(doc, TestKeys.Signer);
 
             VokoSoapSec verifier = new VokoSoapSec();
@@ -38,6 +38,10 @@ namespace Norvatec.Crypto.Tests
             Assert.Equal(SignatureState.None, verifier.VerifySignature(Load(Soap11), out cert));
             Assert.Throws<ArgumentException>(() => verifier.VerifySignature(Load("<Zprava/>"), out cert));
             Assert.Throws<ArgumentException>(() => sec.PerformSoapSecurity(Load("<Zprava/>"), TestKeys.Signer));
+
+            XmlDocument expired = Load(Soap11);
+            new VokoSoapSec { TtlInSeconds = 0, IncludeOptions = SignatureIncludeOptions.Timestamp }.PerformSoapSecurity(expired, TestKeys.Signer);
+            Assert.Equal("Expired wsu:Timestamp!", Assert.Throws<ApplicationException>(() => verifier.VerifySignature(expired, out cert)).Message);
         }
 
         [Fact]
@@ -62,6 +66,10 @@ namespace Norvatec.Crypto.Tests
             Assert.Equal("urn:odesilatel", verifier.From);
 
             Assert.Throws<ArgumentException>(() => new EncryptedSoapSec().PerformSoapSecurity(Load(Soap11), TestKeys.Signer, TestKeys.Signer));
+
+            XmlDocument expired = Load(Soap12);
+            new EncryptedSoapSec { TtlInSeconds = 0, IncludeOptions = SignatureIncludeOptions.Timestamp }.PerformSoapSecurity(expired, TestKeys.Signer, TestKeys.Signer);
+            Assert.Equal("Expired wsu:Timestamp!", Assert.Throws<ApplicationException>(() => verifier.VerifySignature(expired, out cert)).Message);
         }
 
         [Fact]

@@ -1,13 +1,20 @@
 using System;
+using System.Collections;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1.Nist;
+using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Tsp;
 using Xunit;
 
@@ -72,6 +79,19 @@ namespace Norvatec.Crypto.Tests
 
             Exception denied = Assert.Throws<Exception>(() => new TspRequest("tsa", "spatne", _Url).GetDigitalTimestamp("text"));
             Assert.Equal("Chyba při komunikaci se serverem", denied.Message);
+
+            // a token without the optional tsa field
+            using (RSA key = RSA.Create(2048))
+            {
+                CertificateRequest tsaRequest = new CertificateRequest("CN=Test TSA", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                tsaRequest.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.8") }, true));
+                X509Certificate2 tsaCert = tsaRequest.CreateSelfSigned(DateTimeOffset.Now.AddHours(-1), DateTimeOffset.Now.AddHours(1));
+                TimeStampTokenGenerator generator = new TimeStampTokenGenerator(DotNetUtilities.GetRsaKeyPair(key).Private, DotNetUtilities.FromX509Certificate(tsaCert), TspAlgorithms.Sha256, "1.2.3.4.1");
+                TimeStampToken noTsa = generator.Generate(new TimeStampRequestGenerator().Generate(TspAlgorithms.Sha256, digest), BigInteger.One, DateTime.UtcNow);
+                TspRequest.TSInfo noTsaInfo = TspRequest.ParseTimestamp(noTsa.GetEncoded());
+                Assert.Null(noTsaInfo.TsaInfo);
+                Assert.Equal(digest, noTsaInfo.Hash);
+            }
         }
 
         [Fact]
@@ -130,6 +150,24 @@ namespace Norvatec.Crypto.Tests
             Assert.True(res.SignatureInfos[0].IsTimestampOnly);
             AssertTimestamped(res.SignatureInfos[0]);
             AssertTimestamped(res.SignatureInfos[1]);
+
+            // a signature timestamp whose token carries no certificate
+            string text = Encoding.Latin1.GetString(signed);
+            int start = text.IndexOf("/Contents <", StringComparison.Ordinal) + 11;
+            int end = text.IndexOf('>', start);
+            CmsSignedData cms = new CmsSignedData(Convert.FromHexString(text.Substring(start, end - start)));
+            SignerInformation signer = cms.GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
+            byte[] query = new TimeStampRequestGenerator().Generate(NistObjectIdentifiers.IdSha256.Id, SHA256.HashData(signer.GetSignature())).GetEncoded();
+            TimeStampToken certless = new TimeStampResponse(new TspRequest("tsa", "heslo", _Url).GetTspServerResponse(query)).TimeStampToken;
+            Assert.Empty(certless.GetCertificates("Collection").GetMatches(null));
+            AttributeTable unsigned = new AttributeTable(new Asn1EncodableVector(new Org.BouncyCastle.Asn1.Cms.Attribute(PkcsObjectIdentifiers.IdAASignatureTimeStampToken, new DerSet(certless.ToCmsSignedData().ContentInfo))));
+            SignerInformationStore signers = new SignerInformationStore(new ArrayList { SignerInformation.ReplaceUnsignedAttributes(signer, unsigned) });
+            string contents = Convert.ToHexString(CmsSignedData.ReplaceSigners(cms, signers).GetEncoded()).PadRight(end - start, '0');
+            SignatureInfo certlessInfo = Assert.Single(PdfVerify.VerifyPdfSignature(Encoding.Latin1.GetBytes(text.Substring(0, start) + contents + text.Substring(end))).SignatureInfos);
+            Assert.True(certlessInfo.SignatureOK);
+            Assert.Equal(QTimestampState.OK, certlessInfo.QTSState);
+            Assert.Null(certlessInfo.QTSCertState);
+            Assert.Equal("C=CZ,O=Test,CN=TSA stand-in", certlessInfo.QTSAuthority);
 
             Exception noServer = Assert.Throws<Exception>(() => new PdfSigner(StoreLocation.CurrentUser, null)
                 .SignPdf(new MemoryStream(signed), new MemoryStream(), null, null, true, PdfSignatureSubFilter.ETSI_RFC3161));
