@@ -6,7 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.IO;
 using iTextSharp.text.pdf;
 using Org.BouncyCastle.Asn1;
-using HashAlgo = Org.BouncyCastle.Asn1.Oiw.OiwObjectIdentifiers;
+using Org.BouncyCastle.Asn1.Oiw;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.Nist;
 using Org.BouncyCastle.Asn1.X509;
@@ -431,15 +431,15 @@ namespace Norvatec.Crypto
              * naopak v opačném případě je vhodnější appendování nedělat.
              */
             bool mustAppendFields = false;
-            PdfObject acro7Flags;
+            PdfObject sigFlags;
             if (reader.AcroForm != null)
             {
-                acro7Flags = reader.AcroForm.Get(PdfName.SIGFLAGS);
-                if (acro7Flags != null)
+                sigFlags = reader.AcroForm.Get(PdfName.SIGFLAGS);
+                if (sigFlags != null)
                 {
-                    if (acro7Flags is PdfNumber)
+                    if (sigFlags is PdfNumber)
                     {
-                        mustAppendFields = (((PdfNumber)acro7Flags).IntValue & 2) == 2;
+                        mustAppendFields = (((PdfNumber)sigFlags).IntValue & 2) == 2;
                     }
                 }
             }
@@ -571,7 +571,7 @@ namespace Norvatec.Crypto
             MemoryStream ds = new MemoryStream(capacity);
             int read = 0;
             byte[] buff = new byte[0x2000];
-            while ((read = s.Read(buff, 0, 0x2000)) > 0)
+            while ((read = s.Read(buff, 0, buff.Length)) > 0)
             {
                 ds.Write(buff, 0, read);
             }
@@ -643,11 +643,11 @@ namespace Norvatec.Crypto
 
             if (includeSigningCertificate)
             {
-                Org.BouncyCastle.X509.X509Certificate signiCert = new X509CertificateParser().ReadCertificate(signerCert.RawData);
+                Org.BouncyCastle.X509.X509Certificate bcSignerCert = new X509CertificateParser().ReadCertificate(signerCert.RawData);
 
                 IssuerSerial issuerSerial = new IssuerSerial(
-                    new GeneralNames(new GeneralName(signiCert.IssuerDN)),
-                    new DerInteger(signiCert.SerialNumber));
+                    new GeneralNames(new GeneralName(bcSignerCert.IssuerDN)),
+                    new DerInteger(bcSignerCert.SerialNumber));
 
                 HashAlgorithm hashAlgorithm = GetHashAlgo(HashAlgorithm);
                 byte[] certHash = hashAlgorithm.ComputeHash(signerCert.RawData);
@@ -754,7 +754,7 @@ namespace Norvatec.Crypto
             switch (algo)
             {
                 case SigHashAlgorithm.SHA1:
-                    return HashAlgo.IdSha1.Id;
+                    return OiwObjectIdentifiers.IdSha1.Id;
                 case SigHashAlgorithm.SHA256:
                     return NistObjectIdentifiers.IdSha256.Id;
                 case SigHashAlgorithm.SHA384:
@@ -778,13 +778,10 @@ namespace Norvatec.Crypto
 
             Asn1EncodableVector baseVector = new Asn1EncodableVector();
             Asn1EncodableVector timestampVector = new Asn1EncodableVector();
-            Asn1EncodableVector stampVector = timestampVector;
-            stampVector.Add(new DerObjectIdentifier(oidString));
+            timestampVector.Add(new DerObjectIdentifier(oidString));
             Asn1Sequence seq = (Asn1Sequence)tempstream.ReadObject();
-            Asn1EncodableVector tempEncodable = timestampVector;
-            tempEncodable.Add(new Org.BouncyCastle.Asn1.DerSet(seq));
-            Asn1EncodableVector encodable = baseVector;
-            encodable.Add(new DerSequence(timestampVector));
+            timestampVector.Add(new Org.BouncyCastle.Asn1.DerSet(seq));
+            baseVector.Add(new DerSequence(timestampVector));
 
             return baseVector;
         }
@@ -928,32 +925,32 @@ namespace Norvatec.Crypto
 
         private float ConvertSizeToPT(string sizeStr)
         {
-            double dSizeMM;
+            double dSizePT;
 
             if (sizeStr.EndsWith("mm"))
             {
                 sizeStr = sizeStr.Substring(0, sizeStr.Length - 2);
                 double dSizeStr = Convert.ToDouble(sizeStr, System.Globalization.CultureInfo.InvariantCulture);
-                dSizeMM = dSizeStr / 25.4 * 72;
+                dSizePT = dSizeStr / 25.4 * 72;
             }
             else if (sizeStr.EndsWith("in"))
             {
                 sizeStr = sizeStr.Substring(0, sizeStr.Length - 2);
                 double dSizeStr = Convert.ToDouble(sizeStr, System.Globalization.CultureInfo.InvariantCulture);
-                dSizeMM = dSizeStr * 72;
+                dSizePT = dSizeStr * 72;
             }
             else if (sizeStr.EndsWith("pt"))
             {
                 sizeStr = sizeStr.Substring(0, sizeStr.Length - 2);
                 double dSizeStr = Convert.ToDouble(sizeStr, System.Globalization.CultureInfo.InvariantCulture);
-                dSizeMM = dSizeStr;
+                dSizePT = dSizeStr;
             }
             else
             {
                 throw new ArgumentException("Unknown units of measure: " + sizeStr);
             }
 
-            return (float)dSizeMM;
+            return (float)dSizePT;
         }
     }
 }
