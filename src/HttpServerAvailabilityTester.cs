@@ -100,10 +100,10 @@ namespace Norvatec.Crypto {
                             this._WorkingProfile = n;
                             break;
                         }
-                    } catch (System.Net.WebException exFnc) {
-                        if (exFnc.Response != null) {
-                            System.Net.HttpStatusCode errStatusCode = ((System.Net.HttpWebResponse)exFnc.Response).StatusCode;
-                            exFnc.Response.Close();
+                    } catch (System.Net.WebException webEx) {
+                        if (webEx.Response != null) {
+                            System.Net.HttpStatusCode errStatusCode = ((System.Net.HttpWebResponse)webEx.Response).StatusCode;
+                            webEx.Response.Close();
                             if (_AcceptedHttpCodes.Contains(errStatusCode)) {
                                 this._WorkingProfile = n;
                                 break;

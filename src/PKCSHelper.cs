@@ -125,11 +125,11 @@ namespace Norvatec.Crypto
                 si.QTSState = counters.Count > 0 ? QTimestampState.OK : QTimestampState.NoSign;
                 foreach (SignerInformation counter in counters.GetSigners())
                 {
-                    ArrayList certList2 = new ArrayList(x509Certs.GetMatches(counter.SignerID));
-                    X509Certificate certificate2 = (X509Certificate)certList2[0];
+                    ArrayList counterCertList = new ArrayList(x509Certs.GetMatches(counter.SignerID));
+                    X509Certificate counterCertificate = (X509Certificate)counterCertList[0];
                     try
                     {
-                        if (!counter.Verify(certificate2.GetPublicKey()))
+                        if (!counter.Verify(counterCertificate.GetPublicKey()))
                         {
                             si.QTSState = QTimestampState.Fail;
                         }
@@ -141,17 +141,17 @@ namespace Norvatec.Crypto
                     if (first)
                     {
                         first = false;
-                        si.QTSAuthority = certificate2.SubjectDN.ToString();
-                        si.QTSIssuer = certificate2.IssuerDN.ToString();
-                        Org.BouncyCastle.Asn1.Cms.Attribute att2 = counter.SignedAttributes == null ? null : counter.SignedAttributes[PkcsObjectIdentifiers.Pkcs9AtSigningTime];
-                        if (att2 != null && att2.AttrValues.Count == 1 && att2.AttrValues[0] is DerUtcTime)
+                        si.QTSAuthority = counterCertificate.SubjectDN.ToString();
+                        si.QTSIssuer = counterCertificate.IssuerDN.ToString();
+                        Org.BouncyCastle.Asn1.Cms.Attribute counterAtt = counter.SignedAttributes == null ? null : counter.SignedAttributes[PkcsObjectIdentifiers.Pkcs9AtSigningTime];
+                        if (counterAtt != null && counterAtt.AttrValues.Count == 1 && counterAtt.AttrValues[0] is DerUtcTime)
                         {
-                            DerUtcTime time = (DerUtcTime)att2.AttrValues[0];
+                            DerUtcTime time = (DerUtcTime)counterAtt.AttrValues[0];
                             si.QTSTime = time.ToAdjustedDateTime();
                         }
                         if (verifyCert)
                         {
-                            X509Certificate2 qtssignercert = new X509Certificate2(certificate2.GetEncoded());
+                            X509Certificate2 qtssignercert = new X509Certificate2(counterCertificate.GetEncoded());
                             si.QTSCertState = CertValidator.Validate(qtssignercert, si.QTSTime.HasValue ? si.QTSTime.Value : DateTime.Now, true);
                         }
                     }

@@ -58,12 +58,11 @@ namespace Norvatec.Crypto
                     PdfArray byteRange = dictionary.Get(PdfName.BYTERANGE) as PdfArray;
                     if (byteRange != null && byteRange.ArrayList.Count > 0 && byteRange.ArrayList.Count % 2 == 0)
                     {
-                        int ddll = data.Length;
                         for (int i = 0; i < byteRange.ArrayList.Count; i += 2)
                         {
                             int begin = ((PdfNumber)byteRange.ArrayList[i]).IntValue;
                             int area = ((PdfNumber)byteRange.ArrayList[i + 1]).IntValue;
-                            if (begin < 0 || area <= 0 || begin + area > ddll)
+                            if (begin < 0 || area <= 0 || begin + area > data.Length)
                             {
                                 nSignedArea = 0;
                                 break;

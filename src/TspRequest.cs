@@ -148,8 +148,8 @@ namespace Norvatec.Crypto {
         private string _HashOid;
 
         public byte[] GetDigitalTimestamp(string data) {
-            System.Security.Cryptography.SHA512 SHA512 = System.Security.Cryptography.SHA512.Create();
-            byte[] msgDigest = SHA512.ComputeHash(System.Text.Encoding.UTF8.GetBytes(data));
+            System.Security.Cryptography.SHA512 sha512 = System.Security.Cryptography.SHA512.Create();
+            byte[] msgDigest = sha512.ComputeHash(System.Text.Encoding.UTF8.GetBytes(data));
             return GetDigitalTimestamp(msgDigest, _HashOid);
         }
 
@@ -326,7 +326,7 @@ namespace Norvatec.Crypto {
 
             try {
                 TResp = new TimeStampResponse(data);
-                if (TResp.Status > 1) {
+                if (TResp.Status > (int)PkiStatus.GrantedWithMods) {
                     throw new Exception("Chyba časového razítka: TResp.Status = " + TResp.Status);
                 }
                 stoken = TResp.TimeStampToken;
