@@ -195,9 +195,9 @@ namespace Norvatec.Crypto.SoapSec
 
             if ((encryptedKey.ReferenceList != null && encryptedKey.ReferenceList.Count > 0))
             {
-              foreach (EncryptedReference Reference in encryptedKey.ReferenceList)
+              foreach (EncryptedReference encryptedReference in encryptedKey.ReferenceList)
               {
-                string id = Reference.Uri.TrimStart('#');
+                string id = encryptedReference.Uri.TrimStart('#');
                 XmlElement encryptedElement = encryptedXml.GetIdElement(soapDom, id);
                 EncryptedData encData = new EncryptedData();
                 encData.LoadXml(encryptedElement);

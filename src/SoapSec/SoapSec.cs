@@ -203,12 +203,12 @@ namespace Norvatec.Crypto.SoapSec
                 if (refUri.Length < 1 || refUri[0] != '#')
                     throw new ApplicationException("Only local references allowed!");
 
-                string uri2 = refUri.Substring(1);
+                string refId = refUri.Substring(1);
 
-                XmlElement refElement = signedXml.GetIdElement(soapDom, uri2);
+                XmlElement refElement = signedXml.GetIdElement(soapDom, refId);
 
                 if (refElement == null)
-                    throw new ApplicationException("Element not found: " + uri2);
+                    throw new ApplicationException("Element not found: " + refId);
 
                 if (refElement.NamespaceURI == soapDom.DocumentElement.NamespaceURI && refElement.LocalName == "Body")
                 {

@@ -16,9 +16,9 @@ namespace Norvatec.Crypto.SoapSec {
         }
 
         protected override X509Certificate2 _GetCertificateByKeyInfo(XmlDocument soapDom, SignedXml signed, XmlElement keyInfo) {
-            XmlNamespaceManager _SoapNamespaceManager = _GetSoapNamespaces(soapDom.NameTable);
+            XmlNamespaceManager nsmgr = _GetSoapNamespaces(soapDom.NameTable);
 
-            XmlNode certUrn = keyInfo.SelectSingleNode("./wsse:SecurityTokenReference/wsse:Reference/@URI", _SoapNamespaceManager);
+            XmlNode certUrn = keyInfo.SelectSingleNode("./wsse:SecurityTokenReference/wsse:Reference/@URI", nsmgr);
             if (certUrn == null) {
                 return null;
             }
@@ -35,26 +35,26 @@ namespace Norvatec.Crypto.SoapSec {
         }
 
         protected override void _GenerateAdditionalElements(XmlDocument soapDom, X509Certificate2 cert, List<string> signedElementIDs) {
-            XmlNamespaceManager _SoapNamespaceManager = _GetSoapNamespaces(soapDom.NameTable);
+            XmlNamespaceManager nsmgr = _GetSoapNamespaces(soapDom.NameTable);
 
             string cert64 = Convert.ToBase64String(cert.GetRawCertData());
 
-            XmlElement BinarySecurityToken = soapDom.CreateElement("wsse:BinarySecurityToken", _SoapNamespaceManager.LookupNamespace("wsse"));
+            XmlElement BinarySecurityToken = soapDom.CreateElement("wsse:BinarySecurityToken", nsmgr.LookupNamespace("wsse"));
             BinarySecurityToken.SetAttribute("ValueType", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-x509-token-profile-1.0#X509v3");
             BinarySecurityToken.SetAttribute("EncodingType", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-soap-message-security-1.0#Base64Binary");
             _BinarySecurityTokenId = PREFIX_SEC_TOKEN + Guid.NewGuid().ToString();
             signedElementIDs.Add(_BinarySecurityTokenId);
-            XmlAttribute wsuId = soapDom.CreateAttribute("wsu", "Id", _SoapNamespaceManager.LookupNamespace("wsu"));
+            XmlAttribute wsuId = soapDom.CreateAttribute("wsu", "Id", nsmgr.LookupNamespace("wsu"));
             wsuId.InnerText = _BinarySecurityTokenId;
             BinarySecurityToken.Attributes.Append(wsuId);
             BinarySecurityToken.InnerText = cert64;
-            soapDom.SelectSingleNode(this._SecurityElement, _SoapNamespaceManager).AppendChild(BinarySecurityToken);
+            soapDom.SelectSingleNode(this._SecurityElement, nsmgr).AppendChild(BinarySecurityToken);
         }
 
         protected override XmlElement _SecurityTokenReference(XmlDocument soapDom, X509Certificate2 cert) {
-            XmlNamespaceManager _SoapNamespaceManager = _GetSoapNamespaces(soapDom.NameTable);
+            XmlNamespaceManager nsmgr = _GetSoapNamespaces(soapDom.NameTable);
 
-            XmlElement ReferenceElem = soapDom.CreateElement("wsse:Reference", _SoapNamespaceManager.LookupNamespace("wsse"));
+            XmlElement ReferenceElem = soapDom.CreateElement("wsse:Reference", nsmgr.LookupNamespace("wsse"));
             ReferenceElem.SetAttribute("ValueType", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-x509-token-profile-1.0#X509v3");
             ReferenceElem.SetAttribute("URI", "#" + _BinarySecurityTokenId);
             return ReferenceElem;
