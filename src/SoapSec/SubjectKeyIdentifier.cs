@@ -87,7 +87,7 @@ namespace Norvatec.Crypto.SoapSec
       CERT_CONTEXT context = (CERT_CONTEXT)Marshal.PtrToStructure(_handle, typeof(CERT_CONTEXT));
       CERT_INFO certInfo = (CERT_INFO)Marshal.PtrToStructure(context.pCertInfo, typeof(CERT_INFO));
       IntPtr rgPtr = certInfo.rgExtension;
-      for (int i = 0; i < (long)certInfo.cExtension; i++)
+      for (int i = 0; i < certInfo.cExtension; i++)
       {
         CERT_EXTENSION ext = (CERT_EXTENSION)Marshal.PtrToStructure(rgPtr, typeof(CERT_EXTENSION));
         if (ext.pszObjId == "2.5.29.14")
