@@ -61,7 +61,7 @@ namespace Norvatec.Crypto
         }
         #endregion
 
-        #region Store Chain calss
+        #region Store Chain class
         private class StoreX509Chain : IX509Chain
         {
             #region Fields

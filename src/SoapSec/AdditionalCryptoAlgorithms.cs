@@ -117,7 +117,7 @@ namespace Norvatec.Crypto.SoapSec
     /// </summary>
     public class RelationshipTransform : Transform
     {
-        #region Static Public Fiels
+        #region Static Public Fields
 
         public const string ALGORITHM_NAME = "http://schemas.openxmlformats.org/package/2006/RelationshipTransform";
         #endregion
